@@ -36,7 +36,7 @@ namespace Purchase_Manager
                                 {
                                     string OrganizationName = context.OrganizationName;
                                     int userCount = getUserCount(_orgService);
-                                    if (ent["pm_licensekey"] != null && ent["pm_licensekey"].ToString() != string.Empty && ent["pm_licensedusers"] != null)
+                                    if (ent.GetAttributeValue<object>("pm_licensekey") != null && ent["pm_licensekey"].ToString() != string.Empty && ent.GetAttributeValue<object>("pm_licensedusers") != null)
                                     {
                                         int licensedUsers = Convert.ToInt32(ent["pm_licensedusers"].ToString());
                                         OrganizationName = OrganizationName + ent["pm_name"].ToString();

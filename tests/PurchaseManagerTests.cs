@@ -46,6 +46,14 @@ public class PurchaseManagerTests
     }
 
     [Fact]
+    public void ARecordWithoutALicenceKeyComesBackUnchecked()
+    {
+        Entity record = Licensing();
+        record.Attributes.Remove("pm_licensekey");
+        Assert.False(Retrieve(record).Contains("pm_isvalid"));
+    }
+
+    [Fact]
     public void HexToDecimalTurnsEachPairOfHexDigitsIntoItsCharacter()
     {
         Assert.Equal("AB", PurchaseManager.HexToDecimal("4142"));
